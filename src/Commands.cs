@@ -131,7 +131,7 @@ namespace Compiler_Functions
         {
             StringBuilder strb = new StringBuilder();
             foreach (var clause in clauses) { 
-                string s = clause.Name;
+                string s = "";
                 foreach (var tok in clause.Tokens)
                 {
                     // Tokens containing a space are wrapped in single quotes, so the printed line
@@ -146,7 +146,7 @@ namespace Compiler_Functions
 
                 }
 
-                strb.AppendLine(s);
+                strb.AppendLine(s.TrimStart());
             }
             return strb.ToString();
         }

@@ -114,7 +114,7 @@ public class CompilerTests
         compiler.AddClauseRule(SayRule());
 
         Assert.True(compiler.CompileString("say \"hello world\"", out _));
-        Assert.Equal("say say 'hello world'" + Environment.NewLine, compiler.ToString());
+        Assert.Equal("say 'hello world'" + Environment.NewLine, compiler.ToString());
     }
 
     [Fact]
