@@ -283,9 +283,9 @@ namespace Compiler_Functions
                     // The clause is named after its first token, not after the rule's Name. A
                     // non-blank line always yields at least one token, so index 0 exists.
                     string key = tokens[0];
-                    Clause Clause = new Clause(key);
-                    Clause.Tokens = tokens;
-                    clauses.Add(Clause);
+                    Clause clause = new Clause(key);
+                    clause.Tokens = tokens;
+                    clauses.Add(clause);
                     return true;
                 }
             }
