@@ -229,8 +229,7 @@ namespace Compiler_Functions
             try
             {
                 errMessage = "";
-                List<string> lines = System.IO.File.ReadLines(file_path).ToList();
-                return lines;
+                return System.IO.File.ReadLines(file_path).ToList();
             }
             catch (Exception)
             {
@@ -324,8 +323,7 @@ namespace Compiler_Functions
             // Unlike NextToken, this leaves the token pointer where it is.
             if(!HasToken()) throw new IndexOutOfRangeException("not enough tokens, check if token exist before peek");
             
-            string t = linesOfTokens[currentLineIndex][currentTokenindex];
-            return t;
+            return linesOfTokens[currentLineIndex][currentTokenindex];
         }
         public string NextToken()
         {
@@ -372,13 +370,9 @@ namespace Compiler_Functions
             {
                 foreach (string line in commentFreeLines)
                 {
-                    List<string> line_of_tokens = new List<string>();
-                    List<string> tokens;
-                    var got_tokens = TokenizeLine(line, out tokens, out err_msg);
-                    if (!got_tokens) return false;
+                    if (!TokenizeLine(line, out var tokens, out err_msg)) return false;
 
-                    line_of_tokens.AddRange(tokens);
-                    linesOfTokens.Add(line_of_tokens);
+                    linesOfTokens.Add(tokens);
 
                 }
                 return true;
